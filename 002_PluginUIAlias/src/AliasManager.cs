@@ -848,7 +848,7 @@ namespace Plugin.UI.Alias
             {
                 var targetServer = (ExtendedSqlServer)propertyGridMain.SelectedObject;
 
-                FavoriteServers.DeleteServer(targetServer);
+                FavoriteServers.RemoveServer(targetServer);
 
                 treeMain.SelectedNode.Remove();
             }

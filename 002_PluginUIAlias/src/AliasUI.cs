@@ -8,15 +8,17 @@ using log4net;
 using Plugin.Alias;
 using PluginInterface;
 using WeifenLuo.WinFormsUI.Docking;
-using Agda.AgdaPS.Server.Configuration.AgdaServerSettings.Connections;
-using Agda.AgdaPS.Server.Configuration.Management;
+using Cydemex.CydemexPS.Server.Configuration.CydemexServerSettings.Connections;
+using Cydemex.CydemexPS.Server.Configuration.Management;
 using Plugin.Remote;
-using Agda.AgdaPS.Server.Configuration.RemotingSettings;
+using Cydemex.CydemexPS.Server.Configuration.RemotingSettings;
 
-using AgdaBinPath = Agda.AgdaPS.Server.Configuration.RemotingSettings.RemotingVersion;
+using AgdaBinPath = Cydemex.CydemexPS.Server.Configuration.RemotingSettings.RemotingVersion;
 
 namespace Plugin.UI.Alias
 {
+    using Remote = Plugin.Remote.Remote;
+
     /// <summary>
     /// Wrapper placed in the connection combo so one list can hold both customer header strings and
     /// ConnectionSettings; Tag keeps the original object and Caption is what the combo displays.

@@ -1,0 +1,9 @@
+namespace Plugin.UI.Alias
+{
+    /// <summary>
+    /// The plug-in's images (Resources.resx), read through a ComponentResourceManager.
+    /// </summary>
+    internal class Resources
+    {
+    }
+}

@@ -1,0 +1,177 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using log4net.Appender;
+using log4net.Config;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The service stand-in in its own process, on a free port, with its own configuration file.
+    /// </summary>
+    public sealed class ServiceProcess : IDisposable
+    {
+        private readonly Process process;
+
+        public ServiceProcess() : this(FreePort(), Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"))
+        {
+        }
+
+        public ServiceProcess(int port, string configurationFile)
+        {
+            Port = port;
+            ConfigurationFile = configurationFile;
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Service.exe");
+            process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " \"" + configurationFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!Listening(port))
+            {
+                Assert.True(watch.ElapsedMilliseconds < 20000, "the service did not start");
+                Thread.Sleep(100);
+            }
+        }
+
+        public int Port { get; private set; }
+        public string ConfigurationFile { get; private set; }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static bool Listening(int port)
+        {
+            try
+            {
+                using (TcpClient client = new TcpClient("localhost", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// Collects what log4net logs while it is alive.
+    /// </summary>
+    public sealed class LogCapture : IDisposable
+    {
+        private readonly MemoryAppender appender = new MemoryAppender();
+
+        public LogCapture()
+        {
+            BasicConfigurator.Configure(appender);
+        }
+
+        public string[] Messages
+        {
+            get { return appender.GetEvents().Select(e => e.Level + " " + e.RenderedMessage).ToArray(); }
+        }
+
+        public void Dispose()
+        {
+            log4net.LogManager.ResetConfiguration();
+        }
+    }
+
+    /// <summary>
+    /// Runs the message loop of this thread, and answers the modal dialogs that the code opens.
+    /// </summary>
+    public static class Ui
+    {
+        public static void Pump(Func<bool> until, int timeoutMilliseconds = 20000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!until())
+            {
+                Assert.True(watch.ElapsedMilliseconds < timeoutMilliseconds, "timed out");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        public static void Pump(int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            Pump(() => watch.ElapsedMilliseconds > milliseconds);
+        }
+
+        /// <summary>
+        /// The next modal window whose title is the caption gets the answer; the returned texts are
+        /// those of its labels.
+        /// </summary>
+        public static System.Collections.Generic.List<string> Answer(string caption, Action<Form> answer)
+        {
+            System.Collections.Generic.List<string> seen = new System.Collections.Generic.List<string>();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (sender, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && f.Text == caption);
+                if (dialog == null)
+                    return;
+                timer.Stop();
+                seen.AddRange(Texts(dialog));
+                answer(dialog);
+            };
+            timer.Start();
+            return seen;
+        }
+
+        public static System.Collections.Generic.IEnumerable<string> Texts(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                if (!(child is Button))
+                    yield return child.Text;
+                foreach (string text in Texts(child))
+                    yield return text;
+            }
+        }
+
+        public static Action<Form> Click(DialogResult result)
+        {
+            return dialog =>
+            {
+                Button button = Buttons(dialog).FirstOrDefault(b => b.DialogResult == result);
+                if (button != null)
+                    button.PerformClick();
+                else
+                {
+                    dialog.DialogResult = result;
+                    dialog.Close();
+                }
+            };
+        }
+
+        public static System.Collections.Generic.IEnumerable<Button> Buttons(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                if (child is Button)
+                    yield return (Button)child;
+                foreach (Button button in Buttons(child))
+                    yield return button;
+            }
+        }
+    }
+}
