@@ -163,6 +163,17 @@ namespace Tests
             };
         }
 
+        public static T Find<T>(Control control) where T : Control
+        {
+            foreach (Control child in control.Controls)
+            {
+                T found = child as T ?? Find<T>(child);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
         public static System.Collections.Generic.IEnumerable<Button> Buttons(Control control)
         {
             foreach (Control child in control.Controls)
@@ -172,6 +183,101 @@ namespace Tests
                 foreach (Button button in Buttons(child))
                     yield return button;
             }
+        }
+    }
+}
+
+namespace Tests
+{
+    using Cydemex.CydemexPS.Server.Configuration.CydemexServerSettings;
+    using Cydemex.CydemexPS.Server.Configuration.CydemexServerSettings.Connections;
+    using Cydemex.CydemexPS.Server.Configuration.RemotingSettings;
+    using Host;
+    using Plugin.UI.Alias;
+
+    /// <summary>
+    /// The local configuration the example host reads.
+    /// </summary>
+    public static class LocalConfiguration
+    {
+        public static ConfigurationStore Store
+        {
+            get { return ConfigurationManager.GetConfigurationManager().Store; }
+        }
+
+        /// <summary>
+        /// Starts from an empty local configuration with no remote versions.
+        /// </summary>
+        public static void Reset()
+        {
+            File.Delete(ConfigurationManager.ConfigurationFile);
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RemotingVersions.xml"));
+            RemotingSettingClientManagement.ReloadConfiguration();
+            Store.Reload();
+        }
+
+        public static CustomerSettings AddCustomer(ConfigurationStore store, string name, params string[] aliases)
+        {
+            CustomerSettings customer = store.CreateCustomer();
+            customer.CustomerName = name;
+            store.AddCustomer(customer);
+            foreach (string alias in aliases)
+            {
+                ConnectionSettings connection = store.CreateConnection(customer.Guid);
+                connection.Name = alias;
+                connection.Server = "localhost";
+                connection.Database = alias;
+                connection.Authentication = new AuthenticationSettings("cydemex", "cydemex");
+                store.AddConnection(connection, customer.Guid);
+            }
+            store.Save();
+            return store.ReadCustomer(customer.Guid);
+        }
+    }
+
+    /// <summary>
+    /// The example host's window, shown, with the plug-ins as the host joins them.
+    /// </summary>
+    public sealed class HostWindow : IDisposable
+    {
+        public HostWindow(params string[] args)
+        {
+            Form = new MainForm(args);
+            Form.Show();
+            Ui.Pump(100);
+        }
+
+        public MainForm Form { get; private set; }
+
+        public AliasUI AliasUI
+        {
+            get { return (AliasUI)Form.Host.GetInstance(typeof(AliasUI)); }
+        }
+
+        public Plugin.Alias.Alias Alias
+        {
+            get { return AliasUI.Alias; }
+        }
+
+        public T Item<T>(string name) where T : ToolStripItem
+        {
+            return (T)((ToolStrip)AliasUI.Controls[0]).Items[name];
+        }
+
+        public ComboBox ConnectionList
+        {
+            get { return Item<ToolStripComboBox>("toolStripComboAliasList").ComboBox; }
+        }
+
+        public string[] ConnectionListTexts
+        {
+            get { return ConnectionList.Items.Cast<object>().Select(i => i.ToString()).ToArray(); }
+        }
+
+        public void Dispose()
+        {
+            Form.Close();
+            Form.Dispose();
         }
     }
 }

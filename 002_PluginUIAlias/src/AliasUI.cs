@@ -198,6 +198,8 @@ namespace Plugin.UI.Alias
                             toolStripLabelAlias.ForeColor = System.Drawing.Color.Red;
                         }
                     }
+                    // The hosted ComboBox does not hide its ToolStripComboBox under Mono.
+                    m_toolStripDependentBinPathList.Visible = dependentbinpaths.Count() != 0;
                     if (!initializing)
                     {
                         //toolStripDependentBinPathList

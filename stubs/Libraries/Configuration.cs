@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Serialization;
 using Cydemex.CydemexPS.Server.Configuration.CydemexServerSettings.Connections;
 using Cydemex.CydemexPS.Server.DbCore;
@@ -82,7 +83,8 @@ namespace Cydemex.CydemexPS.Server.Configuration.CydemexServerSettings.Connectio
         {
             using (StringWriter writer = new StringWriter())
             {
-                serializer.Serialize(writer, document);
+                using (XmlWriter xml = XmlWriter.Create(writer, new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true }))
+                    serializer.Serialize(xml, document);
                 return writer.ToString();
             }
         }
