@@ -163,6 +163,11 @@ namespace Tests
             };
         }
 
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+        }
+
         public static T Find<T>(Control control) where T : Control
         {
             foreach (Control child in control.Controls)
@@ -278,6 +283,123 @@ namespace Tests
         {
             Form.Close();
             Form.Dispose();
+        }
+    }
+}
+
+namespace Tests
+{
+    using Plugin.UI.Alias;
+
+    /// <summary>
+    /// The connection manager opened with the toolbar's button, worked as a user works it.
+    /// </summary>
+    public sealed class ManagerWindow : IDisposable
+    {
+        public ManagerWindow(params string[] args)
+        {
+            Host = new HostWindow(args);
+            Host.Item<ToolStripButton>("toolStripButtonNewAlias").PerformClick();
+            Ui.Pump(100);
+            Manager = Host.Form.DockPanel.Contents.OfType<AliasManager>().Single();
+        }
+
+        public HostWindow Host { get; private set; }
+        public AliasManager Manager { get; private set; }
+
+        public TreeView Tree
+        {
+            get { return Ui.Field<TreeView>(Manager, "treeMain"); }
+        }
+
+        public PropertyGrid Grid
+        {
+            get { return Ui.Field<PropertyGrid>(Manager, "propertyGridMain"); }
+        }
+
+        public Button SaveButton
+        {
+            get { return Ui.Field<Button>(Manager, "buttonSave"); }
+        }
+
+        public Button CancelButton
+        {
+            get { return Ui.Field<Button>(Manager, "buttonCancel"); }
+        }
+
+        /// <summary>
+        /// The node reached through these texts from the top, e.g. "Kunder", "Alfa AB".
+        /// </summary>
+        public TreeNode Node(params string[] texts)
+        {
+            TreeNodeCollection nodes = Tree.Nodes;
+            TreeNode node = null;
+            foreach (string text in texts)
+            {
+                node = nodes.Cast<TreeNode>().Single(n => n.Text == text);
+                nodes = node.Nodes;
+            }
+            return node;
+        }
+
+        public string[] Children(params string[] texts)
+        {
+            return Node(texts).Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+        }
+
+        public void Select(params string[] texts)
+        {
+            Tree.SelectedNode = Node(texts);
+            Ui.Pump(50);
+        }
+
+        /// <summary>
+        /// Sets a property as the grid does when the user types a value: by its label, then the
+        /// grid's PropertyValueChanged.
+        /// </summary>
+        public void Edit(string label, object value)
+        {
+            GridItem root = Grid.SelectedGridItem;
+            while (root.Parent != null)
+                root = root.Parent;
+            GridItem item = All(root).First(i => i.Label == label && i.PropertyDescriptor != null);
+            object owner = item.Parent != null && item.Parent.GridItemType == GridItemType.Property ? item.Parent.Value : Grid.SelectedObject;
+            object old = item.Value;
+            item.PropertyDescriptor.SetValue(owner, value);
+            Grid.Refresh();
+            item = All(root).First(i => i.Label == label && i.PropertyDescriptor != null);
+            typeof(PropertyGrid).GetMethod("OnPropertyValueChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(Grid, new object[] { new PropertyValueChangedEventArgs(item, old) });
+        }
+
+        private static System.Collections.Generic.IEnumerable<GridItem> All(GridItem item)
+        {
+            yield return item;
+            foreach (GridItem child in item.GridItems)
+                foreach (GridItem found in All(child))
+                    yield return found;
+        }
+
+        /// <summary>
+        /// Opens the context menu on the selected node and clicks the item with that text, or the
+        /// sub-item of it.
+        /// </summary>
+        public void Menu(string text, string subItem = null)
+        {
+            ContextMenuStrip menu = Tree.ContextMenuStrip;
+            menu.Show(Tree, 10, 10);
+            Ui.Pump(50);
+            ToolStripMenuItem item = menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+            Assert.True(item.Enabled, text + " is not enabled");
+            ToolStripItem target = subItem == null ? item : item.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == subItem);
+            menu.Close();
+            target.PerformClick();
+            Ui.Pump(50);
+        }
+
+        public void Dispose()
+        {
+            Host.Dispose();
         }
     }
 }
