@@ -17,17 +17,8 @@ namespace Tests
         public ManagerTests()
         {
             LocalConfiguration.Reset();
-            File.Delete(FavoritesFile);
             beta = LocalConfiguration.AddCustomer(LocalConfiguration.Store, "Beta AB", "B2", "B1");
             alfa = LocalConfiguration.AddCustomer(LocalConfiguration.Store, "Alfa AB", "A1");
-        }
-
-        private static string FavoritesFile
-        {
-            get
-            {
-                return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cydemex\\CydemexPS\\Systemhantering\\"), "FavoriteServers.xml");
-            }
         }
 
         private static ConnectionSettings Stored(CustomerSettings customer, string alias)
@@ -165,7 +156,7 @@ namespace Tests
                 window.Edit("Lösenord", "hemligt");
                 window.SaveButton.PerformClick();
                 Assert.Equal("hemligt", FavoriteServers.GetFavorites().Single(s => s.ServerName == "srv9").Password);
-                Assert.DoesNotContain("hemligt", File.ReadAllText(FavoritesFile));
+                Assert.DoesNotContain("hemligt", File.ReadAllText(LocalConfiguration.FavoritesFile));
             }
         }
 

@@ -210,11 +210,18 @@ namespace Tests
             get { return ConfigurationManager.GetConfigurationManager().Store; }
         }
 
+        public static string FavoritesFile
+        {
+            get { return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cydemex\\CydemexPS\\Systemhantering\\"), "FavoriteServers.xml"); }
+        }
+
         /// <summary>
-        /// Starts from an empty local configuration with no remote versions.
+        /// Starts from an empty local configuration with no remote versions and no favourite
+        /// servers.
         /// </summary>
         public static void Reset()
         {
+            File.Delete(FavoritesFile);
             File.Delete(ConfigurationManager.ConfigurationFile);
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RemotingVersions.xml"));
             RemotingSettingClientManagement.ReloadConfiguration();

@@ -93,6 +93,8 @@ namespace Cydemex.CydemexPS.Server.DbCore
             builder.Password = password;
             builder.Timeout = timeoutSeconds;
             builder.Pooling = false;
+            // The timeout is for connecting, as with SQL Server, not for Npgsql's loading of types.
+            builder.ServerCompatibilityMode = ServerCompatibilityMode.NoTypeLoading;
             connection = new NpgsqlConnection(builder.ConnectionString);
             connection.Open();
         }
