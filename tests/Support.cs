@@ -118,7 +118,7 @@ namespace Tests
 
         /// <summary>
         /// The next modal window whose title is the caption gets the answer; the returned texts are
-        /// those of its labels.
+        /// its title and those of its labels and text boxes.
         /// </summary>
         public static System.Collections.Generic.List<string> Answer(string caption, Action<Form> answer)
         {
@@ -130,6 +130,7 @@ namespace Tests
                 if (dialog == null)
                     return;
                 timer.Stop();
+                seen.Add(dialog.Text);
                 seen.AddRange(Texts(dialog));
                 answer(dialog);
             };
@@ -177,6 +178,11 @@ namespace Tests
                     return found;
             }
             return null;
+        }
+
+        public static void ClickText(Form dialog, string text)
+        {
+            Buttons(dialog).Single(b => b.Text == text).PerformClick();
         }
 
         public static System.Collections.Generic.IEnumerable<Button> Buttons(Control control)

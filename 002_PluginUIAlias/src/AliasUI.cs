@@ -709,8 +709,8 @@ namespace Plugin.UI.Alias
             // reload.
             if (m_supurarDetAlltid)
                 return;
-            else
-                ReloadConnectionManager(false);            
+            Alias.CurrentDependendentBinPath = (AgdaBinPath)m_toolStripDependentBinPathList.SelectedItem;
+            ReloadConnectionManager(false);
         }
         #endregion
 

@@ -125,9 +125,8 @@ namespace Plugin.UI.Alias
                
                 // sanitize
                 Regex rx = new Regex("--|'");
-                // The result of this Replace is discarded, so the database name passed on is the
-                // unmodified text box value.
-                rx.Replace(textBoxDatabase.Text, "");
+                // The cleaned name goes back into the text box, which CreateDatabaseSettings reads.
+                textBoxDatabase.Text = rx.Replace(textBoxDatabase.Text, "");
                 // Each part has "--" and single quotes removed before being joined, so a path of
                 // "C:\Da'ta" and name "x.mdf" give "C:\Data\x.mdf".
                 string logFile = System.IO.Path.Combine(rx.Replace(textBoxLogfilePath.Text, ""), rx.Replace(textBoxLogfileName.Text, ""));

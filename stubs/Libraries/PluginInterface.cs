@@ -101,12 +101,23 @@ namespace PluginInterface
     /// </summary>
     public static class ThreadSafe
     {
+        /// <summary>
+        /// A change for a window that is already gone is dropped.
+        /// </summary>
         private static void Run(Control control, Action action)
         {
-            if (control != null && control.InvokeRequired)
-                control.Invoke(action);
-            else
+            if (control == null || !control.InvokeRequired)
+            {
                 action();
+                return;
+            }
+            try
+            {
+                control.Invoke(action);
+            }
+            catch (InvalidOperationException) when (control.IsDisposed || !control.IsHandleCreated)
+            {
+            }
         }
 
         public static void SetText(TreeNode node, string text)
