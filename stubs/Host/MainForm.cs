@@ -38,6 +38,10 @@ namespace Host
                 {
                     foreach (Control control in extension.Controls)
                     {
+                        // Wrapped rather than overflowed: Mono misplaces items that come back
+                        // from the overflow.
+                        if (control is ToolStrip)
+                            ((ToolStrip)control).LayoutStyle = ToolStripLayoutStyle.Flow;
                         control.Dock = DockStyle.Top;
                         Controls.Add(control);
                         control.BringToFront();
