@@ -21,11 +21,8 @@ namespace Tests
 
         private static object Execute(string sql, string database = "postgres")
         {
-            using (NpgsqlConnection connection = new NpgsqlConnection("Host=localhost;Username=cydemex;Password=cydemex;Pooling=false;Database=" + database))
-            {
-                connection.Open();
+            using (NpgsqlConnection connection = DatabaseTests.Open(database))
                 return new NpgsqlCommand(sql, connection).ExecuteScalar();
-            }
         }
 
         private static bool Exists(string database)

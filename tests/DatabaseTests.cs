@@ -39,7 +39,7 @@ namespace Tests
             }
         }
 
-        private static NpgsqlConnection Open(string database)
+        internal static NpgsqlConnection Open(string database)
         {
             NpgsqlConnection connection = new NpgsqlConnection("Host=localhost;Username=cydemex;Password=cydemex;Pooling=false;Database=" + database);
             connection.Open();
