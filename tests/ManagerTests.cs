@@ -205,6 +205,11 @@ namespace Tests
             Store.Save();
             using (ManagerWindow window = new ManagerWindow())
             {
+                // A customer whose edit was cancelled is still a target.
+                window.Select("Kunder", "Alfa AB");
+                window.Edit("CustomerName", "Ändrad");
+                window.CancelButton.PerformClick();
+
                 window.Select("Kunder", "Alfa AB", "A1");
                 window.Menu("Flytta till...", "Beta AB");
                 Assert.Null(Stored(alfa, "A1"));

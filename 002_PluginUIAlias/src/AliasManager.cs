@@ -404,6 +404,7 @@ namespace Plugin.UI.Alias
                 // Cancelling swaps the clone back in as the node's Tag and shows it in the grid.
                 // The edited object is then no longer held by the node.
                 treeMain.SelectedNode.Tag = _previousSettingsNode;
+                _previousSettingsNode.Node = treeMain.SelectedNode;
                 propertyGridMain.SelectedObject = _previousSettingsNode.SettingsObject;
                 ThreadSafe.ToggleEnabled(buttonSave, false);
                 // A node created with "new" that was never saved is removed on cancel, so nothing
