@@ -200,7 +200,7 @@ namespace Tests
         public void FlyttaAndKopieraTill()
         {
             ConnectionSettings b1 = Stored(beta, "B1");
-            b1.Users.Add(new UserSettings { Name = "anna" });
+            b1.Users.Add(new UserSettings());
             Store.UpdateConnection(b1);
             Store.Save();
             using (ManagerWindow window = new ManagerWindow())

@@ -105,13 +105,12 @@ namespace Cydemex.CydemexPS.Server.Configuration.RemotingSettings
     public static class RemotingSettingClientManagement
     {
         private static RemotingVersion[] versions;
-        private static RemotingSettings.System aktivtSystem;
-        private static RemotingSettings.DelSystem aktivtDelSystem;
 
+        /// <summary>
+        /// One system and part here, so the versions do not depend on the choice.
+        /// </summary>
         public static void SetAktivtSystem(RemotingSettings.System system, RemotingSettings.DelSystem delSystem)
         {
-            aktivtSystem = system;
-            aktivtDelSystem = delSystem;
         }
 
         public static RemotingVersion[] GetDependentBinPaths()

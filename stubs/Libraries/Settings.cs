@@ -103,12 +103,6 @@ namespace Cydemex.CydemexPS.Server.Configuration.CydemexServerSettings.Connectio
     public class UserSettings
     {
         public Guid Guid { get; set; } = Guid.NewGuid();
-        public string Name { get; set; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     [Serializable]
