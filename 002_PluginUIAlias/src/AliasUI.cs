@@ -13,7 +13,7 @@ using Cydemex.CydemexPS.Server.Configuration.Management;
 using Plugin.Remote;
 using Cydemex.CydemexPS.Server.Configuration.RemotingSettings;
 
-using AgdaBinPath = Cydemex.CydemexPS.Server.Configuration.RemotingSettings.RemotingVersion;
+using CydemexBinPath = Cydemex.CydemexPS.Server.Configuration.RemotingSettings.RemotingVersion;
 
 namespace Plugin.UI.Alias
 {
@@ -102,7 +102,7 @@ namespace Plugin.UI.Alias
 
         public override string Description
         {
-            get { return "Verktyg för att hantera Agda PS alias."; }
+            get { return "Verktyg för att hantera Cydemex PS alias."; }
         }
 
         public override string Author
@@ -158,7 +158,7 @@ namespace Plugin.UI.Alias
                     );
                         
                     //Hämta alla bin paths
-                    AgdaBinPath[] dependentbinpaths = RemotingSettingClientManagement.GetDependentBinPaths();
+                    CydemexBinPath[] dependentbinpaths = RemotingSettingClientManagement.GetDependentBinPaths();
                     toolStripRemoting.Visible = Alias.ConnectedToRemoteServer;
                     comboBox.Visible = Alias.ConnectedToRemoteServer;
                     toolStripRemoting.ToolTipText = Alias.ConnectedToRemoteServerInfo;
@@ -709,7 +709,7 @@ namespace Plugin.UI.Alias
             // reload.
             if (m_supurarDetAlltid)
                 return;
-            Alias.CurrentDependendentBinPath = (AgdaBinPath)m_toolStripDependentBinPathList.SelectedItem;
+            Alias.CurrentDependendentBinPath = (CydemexBinPath)m_toolStripDependentBinPathList.SelectedItem;
             ReloadConnectionManager(false);
         }
         #endregion
