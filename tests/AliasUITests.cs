@@ -62,10 +62,41 @@ namespace Tests
             using (HostWindow window = new HostWindow("/alias=Alfa test"))
             {
                 Assert.Equal("Alfa test", window.Alias.SelectedConnection.Name);
+
+                // A connection the user picks stays chosen when the toolbar is updated again.
+                window.ConnectionList.SelectedIndex = 1;
+                window.AliasUI.ReloadConnectionManager();
+                Assert.Equal("Alfa lön", window.Alias.SelectedConnection.Name);
             }
             using (HostWindow window = new HostWindow("/alias=Okänd"))
             {
                 Assert.Null(window.Alias.SelectedConnection);
+            }
+        }
+
+        [Fact]
+        public void ReloadFromAnotherThreadUpdatesTheToolbar()
+        {
+            LocalConfiguration.AddCustomer(LocalConfiguration.Store, "Alfa AB", "Alfa lön");
+            using (HostWindow window = new HostWindow())
+            {
+                LocalConfiguration.AddCustomer(LocalConfiguration.Store, "Beta AB", "Beta lön");
+                System.Threading.Tasks.Task reload = System.Threading.Tasks.Task.Run(() => window.AliasUI.ReloadConnectionManager());
+                Ui.Pump(() => reload.IsCompleted);
+                Assert.Equal(new[] { "** Alfa AB", "Alfa lön", "** Beta AB", "Beta lön" }, window.ConnectionListTexts);
+
+                // Versions whose services do not answer, then none again.
+                string versions = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RemotingVersions.xml");
+                System.IO.File.WriteAllText(versions, "<versions><version name=\"7.1\" server=\"localhost\" port=\"" + ServiceProcess.FreePort() + "\" /></versions>");
+                window.AliasUI.ReloadConnectionManager();
+                Ui.Pump(50);
+                ToolStripLabel label = window.Item<ToolStripLabel>("toolStripLabelAlias");
+                Assert.Equal("Kan inte läsa in anslutningar, kontrollera fjärranslutningar.", label.Text);
+                System.IO.File.Delete(versions);
+                reload = System.Threading.Tasks.Task.Run(() => window.AliasUI.ReloadConnectionManager());
+                Ui.Pump(() => reload.IsCompleted);
+                Assert.Equal("Anslutning", label.Text);
+                Assert.False(window.Item<ToolStripComboBox>("toolStripDependentBinPathList").Available);
             }
         }
 

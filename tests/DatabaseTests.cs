@@ -98,11 +98,15 @@ namespace Tests
         public void WrongCredentialsLeaveTheServerNodeAsItWas()
         {
             FavoriteServers.AddServer(new ExtendedSqlServer(Server) { Username = "cydemex", Password = "fel" });
+            FavoriteServers.AddServer(new ExtendedSqlServer("127.0.0.1") { Username = "cydemex", Password = "cydemex" });
             using (LogCapture log = new LogCapture())
             using (ManagerWindow window = new ManagerWindow())
             {
-                window.Select("Favoritservrar", Server);
-                Ui.Pump(() => log.Messages.Any(m => m.StartsWith("WARN Misslyckades att läsa databaser")));
+                // The second server is chosen before the first one's databases are listed.
+                window.Tree.SelectedNode = window.Node("Favoritservrar", "127.0.0.1");
+                window.Tree.SelectedNode = window.Node("Favoritservrar", Server);
+                Ui.Pump(() => log.Messages.Any(m => m.StartsWith("WARN Misslyckades att läsa databaser på server [localhost]")));
+                Ui.Pump(() => window.Children("Favoritservrar", "127.0.0.1").Contains("master"));
                 Assert.Empty(window.Children("Favoritservrar", Server));
             }
         }

@@ -84,6 +84,37 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedSaveIsShownAndKeepsTheEdit()
+        {
+            string file = Cydemex.CydemexPS.Server.Configuration.CydemexServerSettings.ConfigurationManager.ConfigurationFile;
+            using (ManagerWindow window = new ManagerWindow())
+            {
+                window.Select("Kunder");
+                window.Edit("UseCaptcha", true);
+                // The configuration can no longer be written.
+                File.Delete(file);
+                Directory.CreateDirectory(file);
+                try
+                {
+                    System.Collections.Generic.List<string> error = Ui.Answer("Fel vid sparning", Ui.Click(DialogResult.OK));
+                    window.SaveButton.PerformClick();
+                    Assert.NotEmpty(error);
+                    Assert.True(window.SaveButton.Enabled);
+
+                    Ui.Answer("Spara ändringar", Ui.Click(DialogResult.Yes));
+                    error = Ui.Answer("Fel vid sparning", Ui.Click(DialogResult.OK));
+                    window.Select("Kunder", "Alfa AB");
+                    Assert.NotEmpty(error);
+                    Assert.Same(window.Node("Kunder"), window.Tree.SelectedNode);
+                }
+                finally
+                {
+                    Directory.Delete(file);
+                }
+            }
+        }
+
+        [Fact]
         public void AvbrytAndLeavingAnEditedNode()
         {
             using (ManagerWindow window = new ManagerWindow())
@@ -166,6 +197,16 @@ namespace Tests
             FavoriteServers.AddServer(new ExtendedSqlServer("srv1") { Username = "u", Password = "p" });
             using (ManagerWindow window = new ManagerWindow())
             {
+                // A right click on empty space leaves nothing to create under or delete.
+                window.Select("Kunder");
+                typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(window.Tree, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, window.Tree.ClientSize.Height - 5, 0) });
+                Assert.Null(window.Tree.SelectedNode);
+                window.Tree.ContextMenuStrip.Show(window.Tree, 10, 10);
+                Ui.Pump(50);
+                Assert.DoesNotContain(window.Tree.ContextMenuStrip.Items.OfType<ToolStripMenuItem>(), i => i.Enabled && (i.Text == "Skapa ny" || i.Text == "Ta bort"));
+                window.Tree.ContextMenuStrip.Close();
+
                 window.Select("Kunder", "Beta AB", "B1");
                 window.Edit("Server", "osparad");
                 Ui.Answer("Ta bort objekt", Ui.Click(DialogResult.Yes));
@@ -265,7 +306,7 @@ namespace Tests
         public void BdeAliasesAreReadFromTheFileTheRegistryNames()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "\u0001\u0002DB OPEN\0\u0003LONALIAS\0\u0003TYPE\0\u0004MSSQL\0\u0003DATABASE NAME\0\u0004lon\0\u0003SERVER NAME\0\u0004sql01\0\u0003ANDRA\0\u0003SERVER NAME\0\u0004sql02\0\u0003", System.Text.Encoding.GetEncoding(1252));
+            File.WriteAllText(file, "\u0001\u0002DB OPEN\0\u0003LONALIAS\0\u0003TYPE\0\u0004MSSQL\0\u0003DATABASE NAME\0\u0004lon\0\u0003SERVER NAME\0\u0004sql01\0\u0003\r\n\0\u0003ANDRA\0\u0003SERVER NAME\0\u0004sql02\0\u0003", System.Text.Encoding.GetEncoding(1252));
             BDEConfigReader.BDEFile = BDEConfigReader.GetBDEConfigFile(file);
             Assert.Equal("lon", BDEConfigReader.ReadDatabaseName("LONALIAS"));
             Assert.Equal("sql02", BDEConfigReader.ReadServerName("ANDRA"));

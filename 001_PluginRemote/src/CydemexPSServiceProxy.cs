@@ -100,6 +100,10 @@ namespace Plugin.Remote
         public void Disconnect()
         {
             serviceConnector = null;
+            // The proxy's own client channel goes with it.
+            IChannel chnl = ChannelServices.GetChannel(guid.ToString());
+            if (chnl != null)
+                ChannelServices.UnregisterChannel(chnl);
             log.Info("Du är inte ansluten till någon CydemexPSService.");
         }
 

@@ -243,11 +243,11 @@ namespace Plugin.UI.Alias
             {
                 _sqlDatabasesNode = e.Node;
                 // Each selection of a network server starts a new low-priority background thread
-                // to list its databases. The node is handed over through _sqlDatabasesNode.
+                // to list its databases. The thread is handed its own server node.
                 _sqlDatabaseThread = new Thread(LoadSqlDatabases);
                 _sqlDatabaseThread.IsBackground = true;
                 _sqlDatabaseThread.Priority = ThreadPriority.Lowest;
-                _sqlDatabaseThread.Start();
+                _sqlDatabaseThread.Start(_sqlDatabasesNode);
             }
 
             if (e.Node.Tag is ISettingsNode)
@@ -313,8 +313,9 @@ namespace Plugin.UI.Alias
                     CustomersNode.Tag = management;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log.Error("Fel vid hämtning av inställningar.", ex);
             }
         }
 
@@ -322,8 +323,8 @@ namespace Plugin.UI.Alias
         {
             try
             {
-                // Any exception stops the loop silently, so the customers after a failing one are
-                // not shown.
+                // Any exception stops the loop and is logged, so the customers after a failing one
+                // are not shown.
                 var infos = ConnectionManager.EnumerateCustomerInfos();
                 Array.Sort(infos);
                 foreach (var info in infos)
@@ -333,8 +334,9 @@ namespace Plugin.UI.Alias
                     LoadAliases(node);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log.Error("Fel vid hämtning av kunder.", ex);
             }
         }
 
@@ -362,10 +364,11 @@ namespace Plugin.UI.Alias
             }
         }
 
-        private void LoadSqlDatabases()
+        private void LoadSqlDatabases(object serverNode)
         {
             // This runs on the background thread, so all tree changes below go through ThreadSafe.
-            var server = (ExtendedSqlServer)_sqlDatabasesNode.Tag;
+            var sqlDatabasesNode = (TreeNode)serverNode;
+            var server = (ExtendedSqlServer)sqlDatabasesNode.Tag;
             var table = new DataTable();
             try
             {
@@ -384,14 +387,14 @@ namespace Plugin.UI.Alias
 
             // Locking on the node keeps two threads from clearing and filling the same server node
             // at the same time.
-            lock (_sqlDatabasesNode)
+            lock (sqlDatabasesNode)
             {
-                ThreadSafe.TreeView.Clear(_sqlDatabasesNode);
+                ThreadSafe.TreeView.Clear(sqlDatabasesNode);
                 ThreadSafe.TreeView.BeginUpdate(treeMain);
                 // An empty filter selects every row, sorted by name.
                 foreach (DataRow row in table.Select(String.Empty, "database_name ASC"))
                 {
-                    CreateAndSetupNode(_sqlDatabasesNode, new Database(row["database_name"].ToString()), "database.png");
+                    CreateAndSetupNode(sqlDatabasesNode, new Database(row["database_name"].ToString()), "database.png");
                 }
                 ThreadSafe.TreeView.EndUpdate(treeMain);
             }
@@ -406,6 +409,8 @@ namespace Plugin.UI.Alias
                 treeMain.SelectedNode.Tag = _previousSettingsNode;
                 _previousSettingsNode.Node = treeMain.SelectedNode;
                 propertyGridMain.SelectedObject = _previousSettingsNode.SettingsObject;
+                // A new clone keeps the restored settings for a later cancel.
+                _previousSettingsNode = (ISettingsNode)_previousSettingsNode.Clone();
                 ThreadSafe.ToggleEnabled(buttonSave, false);
                 // A node created with "new" that was never saved is removed on cancel, so nothing
                 // unsaved stays in the tree.
@@ -506,6 +511,10 @@ namespace Plugin.UI.Alias
                 this.OwnerPlugin.Alias.RefreshCrud();
                 this.OwnerPlugin.Alias.RefreshConnectionManager();
                 _log.Error("Återansluter remotingkopplingen.", remEx);
+                if (e != null)
+                {
+                    e.Cancel = true;
+                }
             }
             catch (Exception ex)
             {
@@ -548,20 +557,34 @@ namespace Plugin.UI.Alias
 
         private void PropagateSaveManagementSettings(TreeViewCancelEventArgs e)
         {
-            var management = ((ManagementSettings)propertyGridMain.SelectedObject);
-            // For a new item the management settings are not updated, but Crud.Save is still
-            // called.
-            if (!_newItem)
+            try
             {
-                Crud.UpdateManagement(management);
+                var management = ((ManagementSettings)propertyGridMain.SelectedObject);
+                // For a new item the management settings are not updated, but Crud.Save is still
+                // called.
+                if (!_newItem)
+                {
+                    Crud.UpdateManagement(management);
+                }
+                Crud.Save();
+
+                //Hindra att det sker
+                _newItem = false;
+
+                //Aktivera möjlighet för användaren att börja redigera igen därefter
+                ThreadSafe.ToggleEnabled(buttonSave, false);
             }
-            Crud.Save();
-
-            //Hindra att det sker
-            _newItem = false;
-
-            //Aktivera möjlighet för användaren att börja redigera igen därefter
-            ThreadSafe.ToggleEnabled(buttonSave, false);
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    @"Fel vid sparning av inställningar: " + Environment.NewLine + ex.Message, @"Fel vid sparning",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                _log.Error("Fel vid sparning av inställningar.", ex);
+                if (e != null)
+                {
+                    e.Cancel = true;
+                }
+            }
         }
 
         private void PropagateSaveCustomerSettings(TreeViewCancelEventArgs e)
@@ -756,8 +779,9 @@ namespace Plugin.UI.Alias
                 _newItem = true;
                 ThreadSafe.ToggleEnabled(buttonSave, true);
             }
-            catch
+            catch (Exception ex)
             {
+                _log.Error("Fel vid skapande av kund.", ex);
                 MessageBox.Show(@"Ett fel har inträffat. Kontrollera loggfönstret för att hitta orsaken till felet.",
                                 @"Ett fel har inträffat när en ny kund skulle skapas.", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -902,6 +926,11 @@ namespace Plugin.UI.Alias
 
             if (activeNode == null)
             {
+                // With nothing selected only the tree refresh applies.
+                foreach (ToolStripItem item in contextMenu.Items)
+                {
+                    item.Enabled = (item == refreshTreeToolStripMenuItem);
+                }
                 return;
             }
 
@@ -1214,6 +1243,11 @@ namespace Plugin.UI.Alias
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                AliasUI.Instance.m_toolStripDependentBinPathList.SelectedIndexChanged -= refreshTreeToolStripMenuItem_Click;
+                OwnerPlugin.Host.PluginEvent -= host_PluginEvent;
             }
             base.Dispose(disposing);
         }

@@ -144,10 +144,17 @@ namespace Plugin.UI.Alias
             {
                 if (comboBox.InvokeRequired)
                 {
-                    // Runs again on the UI thread. Monitor locks are re-entrant per thread, so the
-                    // inner call can take the lock only if Invoke runs on the thread that already
-                    // holds it; otherwise it gives up after 10 ms.
-                    comboBox.Invoke(new Action<ComboBox>((d) => UpdateDependentBinPaths(d)), comboBox);
+                    // Runs again on the UI thread, which takes the lock itself, so it is let go
+                    // meanwhile.
+                    System.Threading.Monitor.Exit(comboBox);
+                    try
+                    {
+                        comboBox.Invoke(new Action<ComboBox>((d) => UpdateDependentBinPaths(d)), comboBox);
+                    }
+                    finally
+                    {
+                        System.Threading.Monitor.Enter(comboBox);
+                    }
                 }
                 else
                 {
@@ -334,17 +341,17 @@ namespace Plugin.UI.Alias
 
             #region Välj anslutning från startargument
 
-            // The connection given with /alias= on the command line is selected on every
-            // UpdateSite, not only at startup.
+            // The connection given with /alias= on the command line is selected while no
+            // connection is chosen, so a later choice of the user's stays.
             string f = Host.GetPartialArg("/alias=", Host.Arguments);
-            if (!string.IsNullOrEmpty(f))
+            if (!string.IsNullOrEmpty(f) && Alias.SelectedConnection == null)
                 Alias.SelectConnection(f);
 
             #endregion
             }
             catch (Exception ex)
             {
-                logger.Debug("fel", ex);
+                logger.Error("fel", ex);
                 return;
             }
             return;
@@ -367,7 +374,16 @@ namespace Plugin.UI.Alias
             {
                 if (comboBox.InvokeRequired)
                 {
-                    comboBox.Invoke(new Action<ComboBox>((d) => FillConnectionList(d)), comboBox);
+                    // The lock is let go while the UI thread runs the call, which takes it itself.
+                    System.Threading.Monitor.Exit(comboBox);
+                    try
+                    {
+                        comboBox.Invoke(new Action<ComboBox>((d) => FillConnectionList(d)), comboBox);
+                    }
+                    finally
+                    {
+                        System.Threading.Monitor.Enter(comboBox);
+                    }
                 }
                 else
                 {
@@ -639,9 +655,9 @@ namespace Plugin.UI.Alias
 
         void toolStripAlias_LayoutCompleted(object sender, EventArgs e)
         {
-            // This runs after every layout pass, so these two items become visible again even
-            // after UpdateDependentBinPaths hid them.
-            this.toolStripButtonAdminDbManager.Visible = true;
+            // This runs after every layout pass; the admin button follows the connection list,
+            // which UpdateDependentBinPaths hides when the remote server does not answer.
+            this.toolStripButtonAdminDbManager.Visible = this.toolStripComboAliasList.Available;
             this.toolStripLabelAliasSource.Visible = true;
         }
 
@@ -737,8 +753,9 @@ namespace Plugin.UI.Alias
                 Alias.RefreshConnectionManager();
                 // tvinga in nya förändringar
                 RemotingSettingClientManagement.ReloadConfiguration();
-                //Uppdatera instansen
-                _aliasManager = null;
+                //Uppdatera instansen, men inte en som visas
+                if ((_aliasManager != null) && _aliasManager.IsHidden)
+                    _aliasManager = null;
 
                 //Försök rekonnect databasen.
                 Alias.RefreshCrud();

@@ -86,6 +86,9 @@ namespace Plugin.UI.Alias
                 string block = b.Trim(splitKeys);
                 string[] block_keyvalues =
                     block.Split(new string[] { bdeTag }, block.Length, StringSplitOptions.RemoveEmptyEntries);
+                // A block of only control and whitespace characters holds no entry.
+                if (block_keyvalues.Length == 0)
+                    continue;
                 KeyValuePair<string, string> blockPair;
                 if (block_keyvalues.Length > 1)
                     blockPair = new KeyValuePair<string, string>(block_keyvalues[0].Trim(splitKeys), block_keyvalues[1].Trim(splitKeys));

@@ -78,7 +78,7 @@ namespace Plugin.UI.Alias
                 GetFavorites();
 
             // An existing entry with the same name is updated in place rather than duplicated.
-            XmlNodeList nodes = servers.SelectNodes("//server[@name='" + server.ServerName + "']");
+            XmlNodeList nodes = servers.SelectNodes("//server[@name=" + XPathLiteral(server.ServerName) + "]");
 
             EncryptionHelper encHelp = EncryptionHelper.GetEncryptionHelper();
 
@@ -114,14 +114,25 @@ namespace Plugin.UI.Alias
             xdoc.Save(favoriteServerFile);
         }
 
+        /// <summary>
+        /// The value as an XPath string literal, also when it holds apostrophes.
+        /// </summary>
+        private static string XPathLiteral(string value)
+        {
+            if (!value.Contains("'"))
+                return "'" + value + "'";
+            return "concat('" + value.Replace("'", "', \"'\", '") + "')";
+        }
+
         private static void LoadXmlDocument(String filename)
         {
             xdoc = new XmlDocument();
             // Resolving no external resources keeps loading from reaching outside the file.
             xdoc.XmlResolver = null;
-            // Opened with shared read and write access so the file can still be saved while this
-            // stream is held open.
-            xdoc.Load(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            // Opened with shared read and write access so the file can still be saved by others
+            // while it is read.
+            using (FileStream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                xdoc.Load(stream);
 
             servers = xdoc.SelectSingleNode("servers");
         }
@@ -152,7 +163,7 @@ namespace Plugin.UI.Alias
             if (servers == null)
                 GetFavorites();
 
-            XmlNodeList nodes = servers.SelectNodes("//server[@name='" + server.ServerName + "']");
+            XmlNodeList nodes = servers.SelectNodes("//server[@name=" + XPathLiteral(server.ServerName) + "]");
 
             // Every entry with that name is removed, and the file is saved even if none matched.
             if (nodes.Count > 0)
