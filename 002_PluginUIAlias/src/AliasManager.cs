@@ -1246,7 +1246,7 @@ namespace Plugin.UI.Alias
             }
             if (disposing)
             {
-                AliasUI.Instance.m_toolStripDependentBinPathList.SelectedIndexChanged -= refreshTreeToolStripMenuItem_Click;
+                OwnerPlugin.m_toolStripDependentBinPathList.SelectedIndexChanged -= refreshTreeToolStripMenuItem_Click;
                 OwnerPlugin.Host.PluginEvent -= host_PluginEvent;
             }
             base.Dispose(disposing);
