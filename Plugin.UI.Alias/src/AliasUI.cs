@@ -73,7 +73,7 @@ namespace Plugin.UI.Alias
         private ToolStripLabel toolStripRemoting;
         private ToolStripLabel toolStripLabelCustomer;
         private bool initializing = true;
-        private bool m_supurarDetAlltid = false;
+        private bool m_suppressSelectionChanged = false;
         //instans av AliasUI klassen
         private static AliasUI instance;
         // Instans av fjärranslutning
@@ -221,12 +221,12 @@ namespace Plugin.UI.Alias
                             // Suppresses the SelectedIndexChanged handler so restoring the index
                             // does not trigger ReloadConnectionManager, which would call
                             // UpdateSite and this method again.
-                            m_supurarDetAlltid = true;
+                            m_suppressSelectionChanged = true;
                             m_toolStripDependentBinPathList.ComboBox.SelectedIndex = selectedIndex;
                         }
                         finally
                         {
-                            m_supurarDetAlltid = false;
+                            m_suppressSelectionChanged = false;
                         }
                     }
 
@@ -315,14 +315,14 @@ namespace Plugin.UI.Alias
             {
                 // Selecting the current version must not fire the reload handler, because that
                 // handler calls UpdateSite again.
-                m_supurarDetAlltid = true;
+                m_suppressSelectionChanged = true;
                 try
                 {
                     PluginInterface.ThreadSafe.ComboBox.setSelectedIndex(m_toolStripDependentBinPathList.ComboBox, m_toolStripDependentBinPathList.ComboBox.FindString(Alias.CurrentDependendentBinPath.Name));
                 }
                 finally
                 {
-                    m_supurarDetAlltid = false;
+                    m_suppressSelectionChanged = false;
                 }
             }
 
@@ -343,9 +343,9 @@ namespace Plugin.UI.Alias
 
             // The connection given with /alias= on the command line is selected while no
             // connection is chosen, so a later choice of the user's stays.
-            string f = Host.GetPartialArg("/alias=", Host.Arguments);
-            if (!string.IsNullOrEmpty(f) && Alias.SelectedConnection == null)
-                Alias.SelectConnection(f);
+            string aliasArgument = Host.GetPartialArg("/alias=", Host.Arguments);
+            if (!string.IsNullOrEmpty(aliasArgument) && Alias.SelectedConnection == null)
+                Alias.SelectConnection(aliasArgument);
 
             #endregion
             }
@@ -723,7 +723,7 @@ namespace Plugin.UI.Alias
         {
             // Set while the code itself changes the selection, so only a user choice forces a full
             // reload.
-            if (m_supurarDetAlltid)
+            if (m_suppressSelectionChanged)
                 return;
             Alias.CurrentDependendentBinPath = (CydemexBinPath)m_toolStripDependentBinPathList.SelectedItem;
             ReloadConnectionManager(false);
