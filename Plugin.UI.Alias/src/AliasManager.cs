@@ -675,7 +675,7 @@ namespace Plugin.UI.Alias
         {
             if (treeMain.SelectedNode == CustomersNode)
             {
-                CreateManagerAliasHandling();
+                CreateCustomerHandling();
                 return;
             }
 
@@ -765,7 +765,7 @@ namespace Plugin.UI.Alias
             }
         }
 
-        private void CreateManagerAliasHandling()
+        private void CreateCustomerHandling()
         {
             try
             {
@@ -805,7 +805,7 @@ namespace Plugin.UI.Alias
         /// <summary>
         /// The input box lives as long as the window and is disposed when it closes.
         /// </summary>
-        private void _newServerNameForm_FormClosed(object sender, FormClosedEventArgs e)
+        private void AliasManager_FormClosed(object sender, FormClosedEventArgs e)
         {
             _newServerName.Dispose();
         }
@@ -1169,18 +1169,18 @@ namespace Plugin.UI.Alias
 
             // Only connection nodes enable this menu item, so the settings object is cast to
             // ConnectionSettings.
-            var targetCustomer = ((ConnectionSettings)node.SettingsObject);
-            SetSettingsForRecruit(targetCustomer.RecruitSettings);
+            var targetConnection = ((ConnectionSettings)node.SettingsObject);
+            SetSettingsForRecruit(targetConnection.RecruitSettings);
             // The object is set on the grid again so it shows the new values. Save is enabled so
             // they can be stored or cancelled.
-            propertyGridMain.SelectedObject = targetCustomer;
+            propertyGridMain.SelectedObject = targetConnection;
             // The property is set directly, unlike elsewhere where ThreadSafe is used. This
             // handler runs on the UI thread.
             buttonSave.Enabled = true;
             return;
         }
 
-        private void createDefaultValues_Click(object sender, EventArgs e)
+        private void createDefaultValuesForTidterminal_Click(object sender, EventArgs e)
         {
             if (treeMain.SelectedNode == null)
             {
@@ -1193,9 +1193,9 @@ namespace Plugin.UI.Alias
 
             var node = (ISettingsNode)treeMain.SelectedNode.Tag;
 
-            var targetCustomer = ((ConnectionSettings)node.SettingsObject);
-            SetSettingsForTidterminal(targetCustomer.TidterminalSettings);
-            propertyGridMain.SelectedObject = targetCustomer;
+            var targetConnection = ((ConnectionSettings)node.SettingsObject);
+            SetSettingsForTidterminal(targetConnection.TidterminalSettings);
+            propertyGridMain.SelectedObject = targetConnection;
             buttonSave.Enabled = true;
         }
 
@@ -1210,19 +1210,19 @@ namespace Plugin.UI.Alias
             tid.Authentication.Password = Cydemex.CydemexPS.Server.Common.uCommonFunctions.GeneratePassword(6);
         }
 
-        private static void SetSettingsForRecruit(RecruitSettings tid)
+        private static void SetSettingsForRecruit(RecruitSettings recruit)
         {
             //Sätt autentiseringsanvändare och generera ett lösenord
-            tid.Authentication.User = "extern";
-            tid.Authentication.Password = Cydemex.CydemexPS.Server.Common.uCommonFunctions.GeneratePassword(6);
+            recruit.Authentication.User = "extern";
+            recruit.Authentication.Password = Cydemex.CydemexPS.Server.Common.uCommonFunctions.GeneratePassword(6);
 
             //Aktivera mailutskick automatiskt
-            tid.SmtpMaximumDailyAmountOfMail = 5; //Max 5 mail/dag
-            tid.SmtpAccountInformationBody = "Om det inte går att logga in trots att du använt rätt uppgifter, kontakta oss på [mailto].";
-            tid.SmtpAccountInformationFrom = "support@foretaget.example";
-            tid.SmtpAccountInformationSubject = "Uppgifter inloggning";
-            tid.SmtpThanxForYourApplicationFrom = "noreply@foretaget.example";
-            tid.SmtpThanxForYourApplicationSubject = "Bekräftelse av ansökan";
+            recruit.SmtpMaximumDailyAmountOfMail = 5; //Max 5 mail/dag
+            recruit.SmtpAccountInformationBody = "Om det inte går att logga in trots att du använt rätt uppgifter, kontakta oss på [mailto].";
+            recruit.SmtpAccountInformationFrom = "support@foretaget.example";
+            recruit.SmtpAccountInformationSubject = "Uppgifter inloggning";
+            recruit.SmtpThanxForYourApplicationFrom = "noreply@foretaget.example";
+            recruit.SmtpThanxForYourApplicationSubject = "Bekräftelse av ansökan";
         }
 
         /// <summary>
@@ -1473,7 +1473,7 @@ namespace Plugin.UI.Alias
             createStandardValuesForTidterminalToolStripMenuItem.Name = "skapaStandardTidterm";
             createStandardValuesForTidterminalToolStripMenuItem.Size = new Size(265, 22);
             createStandardValuesForTidterminalToolStripMenuItem.Text = "Skapa standardvärde för Tidterminal";
-            createStandardValuesForTidterminalToolStripMenuItem.Click += createDefaultValues_Click;
+            createStandardValuesForTidterminalToolStripMenuItem.Click += createDefaultValuesForTidterminal_Click;
             // 
             // toolStripMenuItem3
             // 
@@ -1569,7 +1569,7 @@ namespace Plugin.UI.Alias
             Name = "AliasManager";
             TabText = "Anslutningshantering";
             Text = "Anslutningshantering";
-            FormClosed += _newServerNameForm_FormClosed;
+            FormClosed += AliasManager_FormClosed;
             Load += AliasManager_Load;
             panelLeft.ResumeLayout(false);
             contextMenu.ResumeLayout(false);
