@@ -26,9 +26,9 @@ namespace Plugin.UI.Alias
         
         private TreeNode node;
 
-        public Database(String DatabaseName)
+        public Database(String databaseName)
         {
-            this.databaseName = DatabaseName;
+            this.databaseName = databaseName;
         }
 
         [Description("Databasens namn.")]

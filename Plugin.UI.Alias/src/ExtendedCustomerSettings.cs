@@ -16,9 +16,9 @@ namespace Plugin.UI.Alias
         private CustomerSettings customerSettings;
         private TreeNode node;
 
-        public ExtendedCustomerSettings(CustomerSettings CustomerSettings)
+        public ExtendedCustomerSettings(CustomerSettings customerSettings)
         {
-            this.customerSettings = CustomerSettings;
+            this.customerSettings = customerSettings;
         }
 
         public CustomerSettings CustomerSettings

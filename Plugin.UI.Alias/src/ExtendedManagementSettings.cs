@@ -15,9 +15,9 @@ namespace Plugin.UI.Alias
         private ManagementSettings managementSettings;
         private TreeNode node;
 
-        public ExtendedManagementSettings(ManagementSettings CustomerSettings)
+        public ExtendedManagementSettings(ManagementSettings managementSettings)
         {
-            this.managementSettings = CustomerSettings;
+            this.managementSettings = managementSettings;
         }
 
         public ManagementSettings ManagementSettings
