@@ -41,8 +41,8 @@ namespace Plugin.UI.Alias
         /// These suffixes are appended to the database name to form the default file names, so
         /// database "Admin" gives "Admin_Data.mdf" and "Admin_Log.ldf".
         /// </summary>
-        private readonly string dataFileLogical = "_Data.mdf";
-        private readonly string logFileLogical = "_Log.ldf";
+        private readonly string dataFileSuffix = "_Data.mdf";
+        private readonly string logFileSuffix = "_Log.ldf";
 
         public CreateAdminDatabase(ILog log)
         {
@@ -99,12 +99,12 @@ namespace Plugin.UI.Alias
 
             // The file name boxes are disabled, so these derived names are what will be used; only
             // the two path boxes are editable.
-            textBoxDatafileName.Text = database + dataFileLogical;
+            textBoxDatafileName.Text = database + dataFileSuffix;
             // This first read triggers the server query for default paths; a failure there
             // propagates out of CreateDatabase before the dialog is shown.
             textBoxDatafilePath.Text = DefaultDatabaseFilePaths.Data;
 
-            textBoxLogfileName.Text = database + logFileLogical;
+            textBoxLogfileName.Text = database + logFileSuffix;
             textBoxLogfilePath.Text = DefaultDatabaseFilePaths.Log;
 
             // ShowDialog blocks until the form closes, so databaseCreated is final when it is
@@ -134,16 +134,13 @@ namespace Plugin.UI.Alias
                 // Settings are rebuilt here rather than reusing the cached default paths, so the
                 // files named in the path boxes are the ones sent.
                 AdministrationDatabaseSettings databaseSettings = CreateDatabaseSettings();
-                AdministrationDatabaseFilesSettings databaseFilesSettings;
-                ManagementDatabaseManager managementDatabaseManager;
 
-                databaseFilesSettings = new AdministrationDatabaseFilesSettings() { 
+                AdministrationDatabaseFilesSettings databaseFilesSettings = new AdministrationDatabaseFilesSettings() { 
                     Data = dataFile, 
                     Log = logFile
                 };
 
-                managementDatabaseManager = ManagementDatabaseManager.Instance();
-                managementDatabaseManager.CreateAdministrationDatabase(databaseSettings, databaseFilesSettings);
+                ManagementDatabaseManager.Instance().CreateAdministrationDatabase(databaseSettings, databaseFilesSettings);
                 
                 // Set only after CreateAdministrationDatabase returns without throwing; any
                 // exception leaves it false.
