@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Text;
-
 namespace Plugin.UI.Alias
 {
     using Microsoft.Win32;
@@ -75,12 +71,12 @@ namespace Plugin.UI.Alias
                 new List<KeyValuePair<string, string>>();
             char[] splitKeys = new char[] { '\u0003', '\u0004', '\0', '\u0001', '\u0002', ' ', '\t', '\n', '\r' };
             string bdeTag = "\0\u0004";  //  NUL + EOT
-            string bdeSepa = "\0\u0003";   //  NUL + ETX
+            string bdeSeparator = "\0\u0003";   //  NUL + ETX
 
             // Code page 1252 keeps every byte as a single char, so the control markers survive
             // decoding.
             string bdeAliasFile = File.ReadAllText(fileName, Encoding.GetEncoding(1252)).Trim(splitKeys);
-            string[] blocks = bdeAliasFile.Split(new string[] { bdeSepa }, bdeAliasFile.Length, StringSplitOptions.RemoveEmptyEntries);
+            string[] blocks = bdeAliasFile.Split(new string[] { bdeSeparator }, bdeAliasFile.Length, StringSplitOptions.RemoveEmptyEntries);
             foreach (string b in blocks)
             {
                 string block = b.Trim(splitKeys);

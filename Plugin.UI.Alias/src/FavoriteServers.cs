@@ -34,8 +34,7 @@ namespace Plugin.UI.Alias
 
                 favoriteServerFile = Path.Combine(favoriteServerFile, "FavoriteServers.xml");
 
-                EncryptionHelper encHelp;
-                encHelp =  EncryptionHelper.GetEncryptionHelper();
+                EncryptionHelper encHelp = EncryptionHelper.GetEncryptionHelper();
 
                 // Each call reloads the document from disk, replacing any unsaved in-memory state.
                 if (File.Exists(favoriteServerFile))
@@ -49,15 +48,15 @@ namespace Plugin.UI.Alias
                     XmlNodeList nodes = servers.SelectNodes("server");
                     ExtendedSqlServer server;
 
-                    foreach (XmlNode refs in nodes)
+                    foreach (XmlNode serverNode in nodes)
                     {
                         server = new ExtendedSqlServer();
 
                         // A server element missing any of the three attributes throws, ending the
                         // read; servers already read are still returned.
-                        server.ServerName = refs.Attributes["name"].Value;
-                        server.Username = refs.Attributes["user"].Value;
-                        server.Password = encHelp.DeCrypt(refs.Attributes["password"].Value);
+                        server.ServerName = serverNode.Attributes["name"].Value;
+                        server.Username = serverNode.Attributes["user"].Value;
+                        server.Password = encHelp.DeCrypt(serverNode.Attributes["password"].Value);
 
                         returnValue.Add(server);
                     }
