@@ -171,7 +171,7 @@ namespace Plugin.Remote
             if (cydemexPSServiceProxy != null)
                 return cydemexPSServiceProxy.ConfigurationManager;
             else
-                return ConfigurationManager.GetConfigurationManager() as ConfigurationManager;
+                return ConfigurationManager.GetConfigurationManager();
         }
 
         /// <summary>
